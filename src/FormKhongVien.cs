@@ -52,7 +52,7 @@ public class FormKhongVien : Form, IMessageFilter
         // Capture must be released before faking a title-bar click, or Windows will not start the
         // move.
         ReleaseCapture();
-        SendMessage(Handle, WM_NCLBUTTONDOWN, HTCAPTION, nint.Zero);
+        SendMessage(Handle, WM_NCLBUTTONDOWN, HTCAPTION, IntPtr.Zero);
     }
 
     public void DoiPhongTo()
@@ -136,7 +136,7 @@ public class FormKhongVien : Form, IMessageFilter
         // Returning true swallows the click so the child control under the edge does not also
         // react to it.
         ReleaseCapture();
-        SendMessage(Handle, WM_NCLBUTTONDOWN, dau, nint.Zero);
+        SendMessage(Handle, WM_NCLBUTTONDOWN, dau, IntPtr.Zero);
         return true; // đã gửi WM_NCLBUTTONDOWN cho form — không cho điều khiển bên dưới xử lý nữa
     }
 

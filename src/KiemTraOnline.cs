@@ -21,7 +21,7 @@ public static class KiemTraOnline
     private const int TruongOnlineResponse = 24;
     private const string IdNguoiHoi = "obritec";
 
-    public static async Task<Dictionary<string, bool>> HoiAsync(string mayChu, int cong, IReadOnlyList<string> ids, CancellationToken ct)
+    public static async Task<Dictionary<string, bool>> HoiAsync(string mayChu, int cong, IReadOnlyList<string> ids, CancellationToken ct = default)
     {
         // Results ignore ID case, so IDs differing only in case end up in one entry.
         var kq = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
