@@ -39,7 +39,7 @@ public sealed class DangNhapForm : FormKhongVien
             {
                 Text = "Danh sách máy điều khiển từ xa dùng chung cho cả nhóm, lưu trên Firebase: " +
                        "xem máy nào đang online và mở RustDesk để điều khiển hoặc truyền file chỉ với một cú bấm.",
-                ForeColor = GiaoDien.ChuMo, Size = new Size(360, 64), Margin = new Padding(0, 0, 0, 8),
+                ForeColor = GiaoDien.ChuMo, AutoSize = true, MaximumSize = new Size(360, 0), Margin = new Padding(0, 0, 0, 12),
             });
 
         foreach (var o in new[] { _txtEmail, _txtMatKhau }) { o.Width = 360; o.Margin = new Padding(0, 2, 0, 10); }
