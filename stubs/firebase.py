@@ -30,6 +30,15 @@ TOKEN = "/securetoken.googleapis.com/v1/token"
 HET_HAN = 3600
 
 
+def load(path, default):
+    """The JSON in path; default when no path is given or the file does not exist yet."""
+    try:
+        with open(path, encoding="utf-8") as f:
+            return json.load(f)
+    except (TypeError, FileNotFoundError):
+        return default
+
+
 class Kho:
     def __init__(self, accounts_file, data_file, tokens_file):
         with open(accounts_file, encoding="utf-8") as f:
@@ -37,22 +46,10 @@ class Kho:
         self.api_key = cfg["apiKey"]
         self.accounts = {a["email"].lower(): a for a in cfg["accounts"]}
         self.data_file = data_file
-        self.tree = None
-        if data_file:
-            try:
-                with open(data_file, encoding="utf-8") as f:
-                    self.tree = json.load(f)
-            except FileNotFoundError:
-                pass
-        self.id_tokens = {}       # id token -> email
-        self.refresh_tokens = {}  # refresh token -> email
+        self.tree = load(data_file, None)
+        self.id_tokens = {}                             # id token -> email
+        self.refresh_tokens = load(tokens_file, {})     # refresh token -> email
         self.tokens_file = tokens_file
-        if tokens_file:
-            try:
-                with open(tokens_file, encoding="utf-8") as f:
-                    self.refresh_tokens = json.load(f)
-            except FileNotFoundError:
-                pass
         self.lock = threading.Lock()
 
     def cap_token(self, email):

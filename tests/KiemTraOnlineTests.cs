@@ -40,7 +40,7 @@ public class KiemTraOnlineTests(ChoThu cho)
     [Fact]
     public async Task Frames_round_trip_at_each_header_size_boundary()
     {
-        foreach (var (n, dau) in new[] { (0, 1), (0x3F, 1), (0x40, 2), (0x3FFF, 2), (0x4000, 3), (0x3FFFFF, 3) })
+        foreach (var (n, dau) in new[] { (0, 1), (0x3F, 1), (0x40, 2), (0x3FFF, 2), (0x4000, 3), (0x3FFFFF, 3), (0x400000, 4) })
         {
             var data = Enumerable.Range(0, n).Select(i => (byte)i).ToArray();
             var khung = KiemTraOnline.DongKhung(data);
