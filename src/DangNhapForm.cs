@@ -16,7 +16,6 @@ public sealed class DangNhapForm : FormKhongVien
     private readonly TextBox _txtEmail = new();
     private readonly TextBox _txtMatKhau = new();
     private readonly CheckBox _chkGhiNho = new();
-    private readonly LinkLabel _lnkQuen = new();
     private readonly Label _lblLoi = new();
 
     public DangNhapForm(CauHinh ch, bool gioiThieu)
@@ -52,16 +51,14 @@ public sealed class DangNhapForm : FormKhongVien
         var btnDangNhap = GiaoDien.Nut("Đăng nhập", true, 360);
         btnDangNhap.Margin = new Padding(0, 0, 0, 10);
         btnDangNhap.Click += async (_, _) => await DangNhapAsync();
-        _lnkQuen.Text = "Quên mật khẩu?";
-        _lnkQuen.AutoSize = true;
-        _lnkQuen.LinkColor = GiaoDien.Chinh;
-        _lnkQuen.LinkClicked += async (_, _) => await QuenMatKhauAsync();
+        var lnkQuen = new LinkLabel { Text = "Quên mật khẩu?", AutoSize = true, LinkColor = GiaoDien.Chinh };
+        lnkQuen.LinkClicked += async (_, _) => await QuenMatKhauAsync();
         _lblLoi.Size = new Size(360, 60);
         _lblLoi.Margin = new Padding(0, 8, 0, 0);
 
         _than.Controls.AddRange(new Control[]
         {
-            Nhan("Email"), _txtEmail, Nhan("Mật khẩu"), _txtMatKhau, _chkGhiNho, btnDangNhap, _lnkQuen, _lblLoi,
+            Nhan("Email"), _txtEmail, Nhan("Mật khẩu"), _txtMatKhau, _chkGhiNho, btnDangNhap, lnkQuen, _lblLoi,
         });
         AcceptButton = btnDangNhap;
 
