@@ -21,7 +21,7 @@ public sealed class DangNhapForm : FormKhongVien
     public DangNhapForm(CauHinh ch, bool gioiThieu)
     {
         _ch = ch;
-        Text = "9View — Đăng nhập";
+        Text = Program.TenApp + " — Đăng nhập";
         StartPosition = FormStartPosition.CenterScreen;
         AutoScaleMode = AutoScaleMode.Font;
         Font = GiaoDien.ChuThuong;
@@ -64,7 +64,7 @@ public sealed class DangNhapForm : FormKhongVien
 
         // Thanh tiêu đề thêm sau cùng để nằm trên cùng (dock).
         Controls.Add(_than);
-        Controls.Add(new ThanhTieuDe(this, "9View", "Đăng nhập danh sách máy chung", true, true, false));
+        Controls.Add(new ThanhTieuDe(this, Program.TenApp, "Đăng nhập danh sách máy chung", true, true, false));
 
         FormClosing += (_, _) => _huy.Cancel();
         Shown += async (_, _) =>

@@ -4,7 +4,7 @@ namespace PelviDex;
 
 internal static class Program
 {
-    private const string TenApp = "9View";
+    internal const string TenApp = "9View";
 
     [STAThread]
     private static void Main()
