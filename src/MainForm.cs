@@ -94,7 +94,7 @@ public sealed partial class MainForm : FormKhongVien
         var tren = new Panel { Dock = DockStyle.Top, Height = 64, BackColor = Color.White,
                                Padding = new Padding(16, 16, 16, 0) };
         // Draws a 1-pixel bottom border on the top bar.
-        tren.Paint += (_, e) => e.Graphics.DrawLine(new Pen(GiaoDien.Vien), 0, tren.Height - 1, tren.Width, tren.Height - 1);
+        tren.Paint += (_, e) => { using var pen = new Pen(GiaoDien.Vien); e.Graphics.DrawLine(pen, 0, tren.Height - 1, tren.Width, tren.Height - 1); };
 
         var ketHang = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, BackColor = Color.White };
 
@@ -345,6 +345,9 @@ public sealed partial class MainForm : FormKhongVien
             // The flag is cleared before the reload so sync ticks can run again. The return value
             // was fixed before this block ran, so the reload does not change it.
             _dangLuu = false;
+            // A load already running may have read the list before this write, so the reload waits
+            // for it to end instead of being skipped by its guard.
+            while (_dangNap) await Task.Delay(50);
             if (!IsDisposed && !DaDangXuat)
             {
                 UseWaitCursor = false;
